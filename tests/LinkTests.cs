@@ -22,7 +22,7 @@ namespace AL2PDF.Tests
         private string m_out;
         private string m_error;
 
-        // Three letter-size pages; page i holds the lines of as_lines[i], from y = 700 down.
+        // Letter-size pages; page i holds the lines of as_lines[i], from y = 700 down.
         private string Make_Pdf(params string[][] as_lines)
         {
             PdfDocumentBuilder lo_builder = new PdfDocumentBuilder();
@@ -40,7 +40,8 @@ namespace AL2PDF.Tests
             return ls_pdf;
         }
 
-        // Starts the program with the arguments; what it writes to the console is kept in m_out and m_error.
+        // Starts the program with the arguments; what it writes to the console is kept in m_out
+        // and m_error.
         private void Start(params string[] as_args)
         {
             TextWriter lo_out = Console.Out, lo_error = Console.Error;
