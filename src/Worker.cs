@@ -24,7 +24,7 @@ namespace AL2PDF
             //read links info into array
             string[] lines = File.ReadAllLines(as_file_links);
 
-            PdfDocument pdfDocument = new PdfDocument();
+            using PdfDocument pdfDocument = new PdfDocument();
             pdfDocument.LoadFromFile(as_file_pdf);
 
             int li_page = -1;

@@ -22,9 +22,10 @@ namespace Spire.Pdf
         PDF
     }
 
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         private PdfSharp.Pdf.PdfDocument m_document;
+        private UglyToad.PdfPig.PdfDocument m_text;
 
         public List<PdfPageBase> Pages { get; } = new List<PdfPageBase>();
 
@@ -33,11 +34,11 @@ namespace Spire.Pdf
             // Read whole, so the file is not kept open and can be saved over.
             byte[] lb_pdf = File.ReadAllBytes(as_path);
             m_document = PdfReader.Open(new MemoryStream(lb_pdf), PdfDocumentOpenMode.Modify);
-            UglyToad.PdfPig.PdfDocument lo_text = UglyToad.PdfPig.PdfDocument.Open(lb_pdf);
+            m_text = UglyToad.PdfPig.PdfDocument.Open(lb_pdf);
 
             for (int li_page = 0; li_page < m_document.PageCount; li_page++)
             {
-                Pages.Add(new PdfPageBase(m_document.Pages[li_page], lo_text, li_page));
+                Pages.Add(new PdfPageBase(m_document.Pages[li_page], m_text, li_page));
             }
         }
 
@@ -46,6 +47,12 @@ namespace Spire.Pdf
             // Without a licence key (see LicenseProvider) every saved document is marked.
             m_document.Info.Elements.SetString("/Evaluation", "Evaluation Warning: made without a licence key.");
             m_document.Save(as_path);
+        }
+
+        public void Dispose()
+        {
+            m_document?.Dispose();
+            m_text?.Dispose();
         }
     }
 
