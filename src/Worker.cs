@@ -129,8 +129,6 @@ namespace AL2PDF
             Console.WriteLine(string.Format("going to create a link to page {0}", ai_target));
             // A single action is shared by all annotations created for this text.
             PdfGoToAction gotoAction = new PdfGoToAction(new PdfDestination(pdfDocument.Pages[ai_target]));
-            PdfStringFormat format = new PdfStringFormat();
-            format.LineLimit = false;
 
             // Iterate through all text fragments to add hyperlinks
             foreach (PdfTextFragment frag in textFragments)
@@ -175,8 +173,6 @@ namespace AL2PDF
             //create a 'goto' action ID-Number given --> goto Page-ID of selected element
             //(current doc only)
             PdfGoToAction gotoAction = new PdfGoToAction(new PdfDestination(pdfDocument.Pages[ai_target]));
-            PdfStringFormat format = new PdfStringFormat();
-            format.LineLimit = false;
 
             // Add a hyperlink action on the text
             var lo_annotation = new PdfActionAnnotation(a_rect, gotoAction);

@@ -199,11 +199,6 @@ namespace Spire.Pdf.Graphics
         Millimeter
     }
 
-    public class PdfStringFormat
-    {
-        public bool LineLimit { get; set; }
-    }
-
     public class PdfRGBColor
     {
         internal readonly Color m_color;
